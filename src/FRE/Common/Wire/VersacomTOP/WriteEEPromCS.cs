@@ -74,7 +74,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 		{
 			bool bIsEEG = false;
 			// 8K images are never EEG; for other sizes the flag is read from byte 42.
-			if (EEPROM.Length != (int)EEPSize.Length_8K)
+			if (EEPROM.Length != (int)EEPSize.SIZE_8K)
 			{
 				bIsEEG = (EEPROM[42] == 0x01);
 			}
