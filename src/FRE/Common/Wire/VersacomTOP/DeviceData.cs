@@ -89,15 +89,15 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 		}
 
 		/// <summary>
-		/// RELAY_0 has no special day and returns -1. Other ids index relayDay at id-1, and
-		/// relayDay is filled only for newFW.
+		/// RELAY_0 has no special day and returns -1. Other ids index relayDay by their bit
+		/// position (RELAY_1 at 0 ... RELAY_6 at 5), and relayDay is filled only for newFW.
 		/// </summary>
 		public int GetSpecialDay(ERelayID id)
 		{
 			if (id == ERelayID.RELAY_0)
 				return -1;
 			else
-				return relayDay[(int)id - 1];
+				return relayDay[System.Numerics.BitOperations.Log2((uint)id)];
 		}
 
 		public void Dump()
