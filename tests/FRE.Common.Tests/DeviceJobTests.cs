@@ -335,6 +335,7 @@ namespace Brivetec.FRE.Common.Tests
                 Assert.Equal(EFREError.NoDeviceCommunication, command.LastError);
                 socat.Kill();
             }
+            File.Delete(sPort);
 
             // SerialPort refuses an empty name itself, so Command.OpenComPort's ComPortNotAvailable
             // is never reached: the facade's constructor throws.
