@@ -62,7 +62,7 @@ namespace Brivetec.FRE.Common.Tests
                 Assert.Equal(0x0A0B0Cu, data.Address);
                 Assert.InRange(data.CurrentTime, time, time.AddSeconds(3));
                 Assert.True(data.HasRTC);
-                foreach (ERelayID id in new[] { ERelayID.RELAY_1, ERelayID.RELAY_2, ERelayID.RELAY_3, ERelayID.RELAY_4, ERelayID.RELAY_5, ERelayID.RELAY_6 })
+                foreach (ERelayID id in FileJobTests.Relays)
                     Assert.Equal(0, data.GetSpecialDay(id));
             }
             using (Receiver device = Start(iFirmware: 2))
@@ -266,7 +266,7 @@ namespace Brivetec.FRE.Common.Tests
             {
                 PutProductionData(device.Memory);
                 CFREVersacom versacom = new CFREVersacom(device.Port);
-                string sFile = Path.Combine(Path.GetTempPath(), "fre-" + Guid.NewGuid().ToString("N") + ".bin");
+                string sFile = FileJobTests.TempFile(".bin", new byte[0]);
                 int iMasterPW, iSerial, iCustomer, iManufacturer, iReserved, iAddress;
                 Assert.False(versacom.SaveParams(null, sFile, 0));
 

@@ -18,6 +18,8 @@ namespace Brivetec.FRE.Common.Tests
             return sFile;
         }
 
+        internal static readonly ERelayID[] Relays = { ERelayID.RELAY_1, ERelayID.RELAY_2, ERelayID.RELAY_3, ERelayID.RELAY_4, ERelayID.RELAY_5, ERelayID.RELAY_6 };
+
         internal static string DelayFile(string sText)
         {
             return TempFile(".txt", Encoding.UTF8.GetBytes(sText));
@@ -115,8 +117,7 @@ namespace Brivetec.FRE.Common.Tests
             data.Init(reply, true);
 
             Assert.Equal(-1, data.GetSpecialDay(ERelayID.RELAY_0));
-            ERelayID[] relays = { ERelayID.RELAY_1, ERelayID.RELAY_2, ERelayID.RELAY_3, ERelayID.RELAY_4, ERelayID.RELAY_5, ERelayID.RELAY_6 };
-            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, relays.Select(data.GetSpecialDay));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, Relays.Select(data.GetSpecialDay));
         }
 
         [Fact]
