@@ -119,6 +119,10 @@ namespace Brivetec.Stubs.Device
                 {
                     continue; // nothing sent, or a frame that did not complete: dropped
                 }
+                catch (ObjectDisposedException)
+                {
+                    return; // socat has gone (Ctrl+C reaches it too): the pseudo-terminal is closed
+                }
                 try
                 {
                     Handle(frame);
