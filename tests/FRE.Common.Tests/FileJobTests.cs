@@ -50,6 +50,14 @@ namespace Brivetec.FRE.Common.Tests
             FileInfo fiWrongLength = new FileInfo(TempFile(".bin", new byte[100]));
             CUtilCompression.CompressFile(fiWrongLength, ".gz");
             Assert.False(new WriteEEProm().Load(new FileInfo(fiWrongLength.FullName + ".gz"), null));
+
+            // a file that is not .gz still gets the EEG flag and its delay file
+            byte[] eegImage = new byte[(int)EEPSize.SIZE_16K];
+            eegImage[42] = 0x01;
+            Assert.True(eep.Load(new FileInfo(TempFile(".bin", eegImage)), DelayFile("Adresse:100;Verzögerung:1;ID:1\r\n")));
+            Assert.True(eep.IsEEG);
+            eep.SetDelayData();
+            Assert.Equal(0x80, eep.EEPROM[100]);
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 			// Out-of-range month or day is forced to 1 so the DateTime constructor does not throw
 			// on a blank or corrupt date.
 			if (month <= 0 || month > 12) month = 1;
-			if (day <= 0 || day > 31) day = 1;
+			if (day <= 0 || day > DateTime.DaysInMonth(ba[6] + 2000, month)) day = 1;
 			RecentParamsChanged = new DateTime(ba[6] + 2000, month, day);
 
 			// Three bytes big-endian, e.g. 0x01,0x02,0x03 gives 0x010203 = 66051.

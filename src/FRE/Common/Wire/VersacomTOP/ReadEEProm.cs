@@ -37,7 +37,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         public bool Save(string sEEPromFile)
         {
             bool bRet = false;
-            FileStream fsIn = new FileStream(sEEPromFile, FileMode.Create, FileAccess.ReadWrite,FileShare.Read);
+            using FileStream fsIn = new FileStream(sEEPromFile, FileMode.Create, FileAccess.ReadWrite,FileShare.Read);
             BinaryWriter bwIn =new BinaryWriter(fsIn);
             bwIn.Write(EEPROM, 0, (int)EEPROMSize);
             System.Diagnostics.Debug.WriteLine("FREVersacom-SaveEEProm OK: File=" + sEEPromFile);

@@ -131,10 +131,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 			else
 			{
 				// we do not know this format - so load it the old way
-				if (LoadEEPROM(fiParamsFile.FullName) == true)
-					return true;
-				else
-					return false;
+				bRetVal = LoadEEPROM(fiParamsFile.FullName);
+				if (bRetVal == false)
+					return bRetVal;
 			}
 			IsEEG = CheckIsEEG();
 			if (string.IsNullOrEmpty(sDelayFile) == false)
@@ -166,6 +165,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 				System.Diagnostics.Debug.WriteLine("FREVersacom-LoadEEProm Error: FileLen="
 										+ fileLen + " EEProm.Length=" + EEPROM.Length);
 				EEPROMSize = 0;
+				Loaded = false;
 			}
 			fsIn.Close();
 			bwIn.Close();
