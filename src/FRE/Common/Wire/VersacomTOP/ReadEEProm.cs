@@ -83,7 +83,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             // Out-of-range date fields are replaced so DateTime won't throw; the year is taken as
             // 2000 plus byte 10.
             if ((int)tmonth <= 0 || (int)tmonth > 12) tmonth = 1;
-            if ((int)tday <= 0 || (int)tday > 31) tday = 1;
+            if ((int)tday <= 0 || (int)tday > DateTime.DaysInMonth(EEPROM[10] + 2000, tmonth)) tday = 1;
             if ((int)thour < 0 || (int)thour > 23) thour = 0;
             if ((int)tmin < 0 || (int)tmin > 59) tmin = 0;
             dt = new DateTime(
