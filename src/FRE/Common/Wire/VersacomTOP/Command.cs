@@ -294,7 +294,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         /// </summary>
         public bool Start()
         {
-            bool bError = false;
+            bool bOk = false;
             byte[] response;
             EFREDevice device = EFREDevice.None;
 
@@ -312,7 +312,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             }
 
             // Lesen
-            bError = CheckMsg_Start(response, out device);
+            bOk = CheckMsg_Start(response, out device);
             FREType = device;
 
             if (FREType == EFREDevice.None)
@@ -326,11 +326,11 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
                 if (DevicesSupported != null && DevicesSupported.Contains(FREType) == false)
                 {
                     LastError = EFREError.UnsupportedDevice;
-                    bError = false;
+                    bOk = false;
                 }
             }
 
-            return bError;
+            return bOk;
         }
 
         private bool Security(int iPassword)
@@ -991,9 +991,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         {
             byte[] response;
 
-            byte[] msg_error = GetMsg_PushButtonTestIdle_AB32();
+            byte[] msg = GetMsg_PushButtonTestIdle_AB32();
 
-            write(msg_error);
+            write(msg);
             read(out response, 1, 200);
 
             return CheckMsg(response);
@@ -1003,9 +1003,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         {
             byte[] response;
 
-            byte[] msg_error = GetMsg_PushButtonTestIdle_AC60();
+            byte[] msg = GetMsg_PushButtonTestIdle_AC60();
 
-            write(msg_error);
+            write(msg);
             read(out response, 1, 200);
 
             return CheckMsg(response);

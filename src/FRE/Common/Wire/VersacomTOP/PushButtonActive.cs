@@ -22,12 +22,12 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         public bool Execute(out bool bPressed)
         {
             bool bRetVal=false;
-            bool bPortOpen=false;
+            bool bStarted=false;
             bPressed = false;
             try
             {
                 OpenComPort();
-                InitSequence(out bPortOpen);
+                InitSequence(out bStarted);
                 CheckFeature();
                 bPressed = PushButtonTestActive();
                 bRetVal = true;
@@ -39,7 +39,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             } 
             finally
             {
-                if(bPortOpen)
+                if(bStarted)
                     Finish(false);
                 CloseComPort();
             }

@@ -37,12 +37,12 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         public bool Save(string sEEPromFile)
         {
             bool bRet = false;
-            using FileStream fsIn = new FileStream(sEEPromFile, FileMode.Create, FileAccess.ReadWrite,FileShare.Read);
-            BinaryWriter bwIn =new BinaryWriter(fsIn);
-            bwIn.Write(EEPROM, 0, (int)EEPROMSize);
+            using FileStream fsOut = new FileStream(sEEPromFile, FileMode.Create, FileAccess.ReadWrite,FileShare.Read);
+            BinaryWriter bwOut =new BinaryWriter(fsOut);
+            bwOut.Write(EEPROM, 0, (int)EEPROMSize);
             System.Diagnostics.Debug.WriteLine("FREVersacom-SaveEEProm OK: File=" + sEEPromFile);
-            bwIn.Flush();
-            bwIn.Close();
+            bwOut.Flush();
+            bwOut.Close();
             // Returns Loaded rather than whether the write worked, so a saved but unloaded image
             // reports false.
             bRet = Loaded;

@@ -12,8 +12,8 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 		private int m_EEPROMReadLength = 0;
 		private int m_EEPROMStartPosition = 0;
 
-        public ReadParams(System.IO.Ports.SerialPort comPort, List<int> lstPassords, List<EFREDevice> lstDevicesSupported)
-            : base(comPort, lstPassords, lstDevicesSupported)
+        public ReadParams(System.IO.Ports.SerialPort comPort, List<int> lstPasswords, List<EFREDevice> lstDevicesSupported)
+            : base(comPort, lstPasswords, lstDevicesSupported)
 		{
 		}
 

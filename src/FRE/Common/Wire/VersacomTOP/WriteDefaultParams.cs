@@ -13,8 +13,8 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
     {
         private bool m_bRestart;
 
-        public WriteDefaultParams(SerialPort comPort, List<int> lstPassords, bool _bRestart)
-            : base(comPort, lstPassords, null)
+        public WriteDefaultParams(SerialPort comPort, List<int> lstPasswords, bool _bRestart)
+            : base(comPort, lstPasswords, null)
         {
             m_bRestart = _bRestart;
         }

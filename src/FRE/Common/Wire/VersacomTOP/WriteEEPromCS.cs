@@ -150,9 +150,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 				return bRetVal;
 			}
 			FileStream fsIn = new FileStream(sParamsFile, FileMode.Open, FileAccess.Read);
-			BinaryReader bwIn = new BinaryReader(fsIn);
-			int fileLen = (int)bwIn.BaseStream.Length;
-			EEPROM = bwIn.ReadBytes(fileLen);
+			BinaryReader brIn = new BinaryReader(fsIn);
+			int fileLen = (int)brIn.BaseStream.Length;
+			EEPROM = brIn.ReadBytes(fileLen);
 			if (Enum.IsDefined(typeof(EEPSize), fileLen))
 			{
 				EEPROMSize = (EEPSize)EEPROM.Length;
@@ -168,7 +168,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 				Loaded = false;
 			}
 			fsIn.Close();
-			bwIn.Close();
+			brIn.Close();
 			return bRetVal;
 		}
 		private bool LoadDelayData(string sDelayFile)

@@ -18,9 +18,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
       private WriteEEProm m_EEProm;
       private int m_EEPROMWriteLength = 0;
       private int m_EEPROMStartPosition = 0;
-      public WriteParams(SerialPort comPort, List<int> lstPassords, 
+      public WriteParams(SerialPort comPort, List<int> lstPasswords, 
                   List<EFREDevice> lstDevicesSupported, WriteEEProm eeprom) 
-             : base(comPort, lstPassords, lstDevicesSupported)
+             : base(comPort, lstPasswords, lstDevicesSupported)
       {
          m_EEProm = eeprom;
       }
@@ -31,7 +31,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
       public bool Execute(int iEEPROMStartPosition, int iBytesToWrite)
       {
          bool bRetVal = false;
-         bool bPortOpen = false;
+         bool bStarted = false;
          m_EEPROMWriteLength = iBytesToWrite;
          m_EEPROMStartPosition = iEEPROMStartPosition;
          EEPBlock[] blocks = null;
@@ -39,9 +39,9 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
          {
             CheckStartEnd();
             OpenComPort();
-            // bPortOpen is only set once the init sequence succeeds, so Finish is skipped if the
+            // bStarted is only set once the init sequence succeeds, so Finish is skipped if the
             // link never came up.
-            InitSequence(out bPortOpen);
+            InitSequence(out bStarted);
             CheckFeature();
             if (FREType != EFREDevice.EK493_GP32)
             {
@@ -80,7 +80,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
          }
          finally
          {
-            if(bPortOpen)
+            if(bStarted)
                Finish(true);
             CloseComPort();
          }
