@@ -279,12 +279,8 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 
         public bool IsAC60Processor()
         {
-            bool b = false;
-
-            b = FREType == EFREDevice.EK793A || FREType == EFREDevice.EK794A_EEG || FREType == EFREDevice.EK893A_EEG || FREType == EFREDevice.EK593A ||
+            return FREType == EFREDevice.EK793A || FREType == EFREDevice.EK794A_EEG || FREType == EFREDevice.EK893A_EEG || FREType == EFREDevice.EK593A ||
                  FREType == EFREDevice.EK794A || FREType == EFREDevice.EK893A || FREType == EFREDevice.EK417_Testsystem_AC60;
-
-            return b;
         }
 
         /// <summary>
@@ -585,7 +581,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             byte[] data = new byte[2];
             date = new DateTime(2020, 12, 12, 12, 12, 12);
 
-            if (ba[0] == (int)'H')
+            if (ba[0] == 'H')
             {
                 // The day of the year is 16 bits, with ba[5] high and ba[6] low. It is turned into
                 // month and day together with the two-digit year in ba[7].

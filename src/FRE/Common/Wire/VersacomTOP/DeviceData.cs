@@ -77,10 +77,10 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 
 				// Feature byte: bit0 means RTC, bit1 set means 3 relays, clear means 6 relays, and
 				// bit2 means TCXO.
-				HasRTC = (ba[32] & Convert.ToByte(0x01)) == 0x01;
-				Is3Relay = (ba[32] & Convert.ToByte(0x02)) == 0x02;
-				Is6Relay = (ba[32] & Convert.ToByte(0x02)) == 0x00;
-				HasTCXO = (ba[32] & Convert.ToByte(0x04)) == 0x04;
+				HasRTC = (ba[32] & 0x01) == 0x01;
+				Is3Relay = (ba[32] & 0x02) == 0x02;
+				Is6Relay = (ba[32] & 0x02) == 0x00;
+				HasTCXO = (ba[32] & 0x04) == 0x04;
 			}
 			else
 			{

@@ -106,7 +106,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         {
             // Setting the flag bit marks a run of zero bytes whose length is the data byte. The
             // length must fit in 7 bits.
-            Code[CurCodeIndex] |= Convert.ToByte(1 << Convert.ToInt16(CurBitPos));
+            Code[CurCodeIndex] |= (byte)(1 << (int)CurBitPos);
             Data[CurDataIndex] = (byte) NumBytes;
             return Increment();
         }
@@ -114,7 +114,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         //----------------------------------------
         public int AddMultipleFFByte(int NumBytes)
         {
-            Code[CurCodeIndex] |= Convert.ToByte(1 << Convert.ToInt16(CurBitPos));
+            Code[CurCodeIndex] |= (byte)(1 << (int)CurBitPos);
             // Bit 7 of the data byte selects a run of 0xFF bytes; for example, a run of 5 is
             // stored as 133 (0x85).
             Data[CurDataIndex] = Convert.ToByte(NumBytes + 128);
@@ -125,7 +125,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         public int AddByte(byte val)
         {
             // Clearing the flag bit means the data byte is a literal value.
-            Code[CurCodeIndex] &= (byte) (~(Convert.ToByte(1) << Convert.ToByte(CurBitPos)));
+            Code[CurCodeIndex] &= (byte) ~(1 << (int)CurBitPos);
             Data[CurDataIndex] = val;
             return Increment();
         }
@@ -164,7 +164,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
                     // Code[3] covers data bytes 0 to 7 and Code[0] covers bytes 24 to 31; for
                     // example, idxCode 2 with bit 1 gives data byte 9.
                     int idxData = ( 3 - idxCode ) * 8 + bitPos;
-                    bool IsNeedToAdd00FF = ( Code[ idxCode ] & Convert.ToByte( 1 ) << bitPos ) == Convert.ToByte( 1 << bitPos );
+                    bool IsNeedToAdd00FF = ( Code[ idxCode ] & 1 << bitPos ) == 1 << bitPos;
                     if (IsNeedToAdd00FF)
                     {
                         byte AddVal;

@@ -133,7 +133,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             uint i1, i2, i3;
             i1 = ((uint) ba[6]) << 16;
             i2 = ((uint) ba[7]) << 8;
-            i3 = (uint) ba[8];
+            i3 = ba[8];
             iNumber = i1 + i2 + i3;
 
             return true;

@@ -36,7 +36,6 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         }
         public bool Save(string sEEPromFile)
         {
-            bool bRet = false;
             using FileStream fsOut = new FileStream(sEEPromFile, FileMode.Create, FileAccess.ReadWrite,FileShare.Read);
             BinaryWriter bwOut =new BinaryWriter(fsOut);
             bwOut.Write(EEPROM, 0, (int)EEPROMSize);
@@ -45,8 +44,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             bwOut.Close();
             // Returns Loaded rather than whether the write worked, so a saved but unloaded image
             // reports false.
-            bRet = Loaded;
-            return bRet;
+            return Loaded;
         }
         public bool GetProductionData(out int iMasterPWD, out int iSerialNumber,
                                        out DateTime dt, out int iCustomerVer,
@@ -82,16 +80,16 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             tmin = EEPROM[12];
             // Out-of-range date fields are replaced so DateTime won't throw; the year is taken as
             // 2000 plus byte 10.
-            if ((int)tmonth <= 0 || (int)tmonth > 12) tmonth = 1;
-            if ((int)tday <= 0 || (int)tday > DateTime.DaysInMonth(EEPROM[10] + 2000, tmonth)) tday = 1;
-            if ((int)thour < 0 || (int)thour > 23) thour = 0;
-            if ((int)tmin < 0 || (int)tmin > 59) tmin = 0;
+            if (tmonth <= 0 || tmonth > 12) tmonth = 1;
+            if (tday <= 0 || tday > DateTime.DaysInMonth(EEPROM[10] + 2000, tmonth)) tday = 1;
+            if (thour < 0 || thour > 23) thour = 0;
+            if (tmin < 0 || tmin > 59) tmin = 0;
             dt = new DateTime(
-               (int)(EEPROM[10] + 2000),
-               (int)tmonth,
-               (int)tday,
-               (int)thour,
-               (int)tmin,
+               EEPROM[10] + 2000,
+               tmonth,
+               tday,
+               thour,
+               tmin,
                0);
             iCustomerVer = EEPROM[13];
             iManufacturerVer = EEPROM[14];

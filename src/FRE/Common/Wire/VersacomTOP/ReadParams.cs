@@ -275,7 +275,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 		private bool CheckMsg_ReadEEPromFirstBlock(byte[] ba, out EEPBlock block)
 		{
 			block = null;
-			if (ba[0] != (byte)'H')
+			if (ba[0] != 'H')
 			{
 				return false;
 			}
@@ -303,11 +303,11 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
             checksum = 0;
 			// 'H' carries a data block. 'J' marks the end and carries the device's checksum in
 			// byte 1. Any other first byte counts as a failed reply.
-			if (ba[0] == (byte)'H')
+			if (ba[0] == 'H')
 			{
 				block = new EEPBlock(ba, 1, 5);
 			}
-			else if (ba[0] == (byte)'J')
+			else if (ba[0] == 'J')
 			{
                 bLast = true;
                 checksum = ba[1];
@@ -349,14 +349,14 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 			block = null;
 			// A valid block is an 'H' reply of up to lenBlock+2 bytes, with a byte sum over bytes
 			// 0 to lenBlock that matches the byte after them.
-			if (lenResponse >= 3 && lenResponse <= lenBlock + 2 && ba[0] == (byte)'H' && ChecksumOK(ba, 0, lenBlock, ba[lenBlock + 1]))
+			if (lenResponse >= 3 && lenResponse <= lenBlock + 2 && ba[0] == 'H' && ChecksumOK(ba, 0, lenBlock, ba[lenBlock + 1]))
 			{
 				block = new EEPBlock(ba, -1, 1, lenResponse - 2);
 				blockChecksum = ba[lenBlock + 1];
 				return true;
 			}
-			else if (lenResponse == 5 && ba[0] == (byte)'H' && ba[1] == (byte)'F' &&
-					(ba[2] == (byte)'1' || ba[2] == (byte)'6') && ba[3] == (byte)0 && ChecksumOK(ba, 0, 3, ba[4]))
+			else if (lenResponse == 5 && ba[0] == 'H' && ba[1] == 'F' &&
+					(ba[2] == '1' || ba[2] == '6') && ba[3] == 0 && ChecksumOK(ba, 0, 3, ba[4]))
 			{
 				Debug.WriteLine("Versacom-ReadSansicomBlock Error: lenResponse=" + lenResponse + " lenBlock=" + lenBlock + " code=" + ba[2]);
 				return false;

@@ -220,7 +220,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 					}
 					else if (part[0].Contains("ID"))
 					{
-						string idPart = part[1].Replace('}', ' ').Trim(); ;
+						string idPart = part[1].Replace('}', ' ').Trim();
 						de.ID = int.Parse(idPart);
 					}
 				}
