@@ -1049,7 +1049,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 
             // A block is full at 32 bytes. It is then dumped, so that the next add starts a new
             // block with the next number.
-            if (this.CurBlock.AddMultiple00Byte(NumBytes) == 32)
+            if (this.CurBlock.AddMultiple00Byte(NumBytes) == EEPBlock.SIZE)
             {
                 DumpBlock();
             }
@@ -1059,7 +1059,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         {
             GetBlock();
 
-            if (this.CurBlock.AddMultipleFFByte(NumBytes) == 32)
+            if (this.CurBlock.AddMultipleFFByte(NumBytes) == EEPBlock.SIZE)
             {
                 DumpBlock();
             }
@@ -1070,7 +1070,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
         {
             GetBlock();
 
-            if (this.CurBlock.AddByte(val) == 32)
+            if (this.CurBlock.AddByte(val) == EEPBlock.SIZE)
             {
                 DumpBlock();
             }

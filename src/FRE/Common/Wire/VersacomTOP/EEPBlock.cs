@@ -163,7 +163,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
                 {
                     // Code[3] covers data bytes 0 to 7 and Code[0] covers bytes 24 to 31; for
                     // example, idxCode 2 with bit 1 gives data byte 9.
-                    int idxData = ( 3 - idxCode ) * 8 + bitPos;
+                    int idxData = ( CODEBYTES - 1 - idxCode ) * BYTESPERCODE + bitPos;
                     bool IsNeedToAdd00FF = ( Code[ idxCode ] & 1 << bitPos ) == 1 << bitPos;
                     if (IsNeedToAdd00FF)
                     {

@@ -262,7 +262,7 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
 			if (UpdateProgress != null)
 			{
 				this.UpdateProgress.Invoke(100);
-				Thread.Sleep(1000);
+				Thread.Sleep(TIMEOUT);
 			}
 		}
 		private void WriteSansicomFirstBlock(int startPos, int numBlocks, int lenBlock)
@@ -334,8 +334,8 @@ namespace Brivetec.FRE.Common.Wire.VersacomTOP
          // Layout: 'H', 4 code bytes, 32 data bytes, and a checksum over the 37 bytes before it.
          byte[] msg = new byte[38];
          msg[0] = (byte)'H';
-         Array.Copy(block.Code, 0, msg, 1, 4);
-         Array.Copy(block.Data, 0, msg, 5, 32);
+         Array.Copy(block.Code, 0, msg, 1, EEPBlock.CODEBYTES);
+         Array.Copy(block.Data, 0, msg, 5, EEPBlock.SIZE);
          msg[37] = CFRE_Checksum.calc(msg, 37);
          return msg;
       }
