@@ -8,8 +8,8 @@ using Xunit;
 
 namespace Brivetec.FRE.Common.Tests
 {
-    /// <summary>The jobs and rules that need no device.</summary>
-    public class FileJobTests
+    /// <summary>The file commands and rules that need no device.</summary>
+    public class OfflineTests
     {
         internal static string TempFile(string sExtension, byte[] content)
         {

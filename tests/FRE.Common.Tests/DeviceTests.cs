@@ -11,8 +11,8 @@ using Xunit;
 
 namespace Brivetec.FRE.Common.Tests
 {
-    /// <summary>The device jobs, through the library as a caller uses it, against the stand-in.</summary>
-    public class DeviceJobTests
+    /// <summary>The device commands, through the library as a caller uses it, against the stand-in.</summary>
+    public class DeviceTests
     {
         private static string NewPortName()
         {
@@ -62,7 +62,7 @@ namespace Brivetec.FRE.Common.Tests
                 Assert.Equal(0x0A0B0Cu, data.Address);
                 Assert.InRange(data.CurrentTime, time, time.AddSeconds(3));
                 Assert.True(data.HasRTC);
-                foreach (ERelayID id in FileJobTests.Relays)
+                foreach (ERelayID id in OfflineTests.Relays)
                     Assert.Equal(0, data.GetSpecialDay(id));
             }
             using (Receiver device = Start(iFirmware: 2))
@@ -201,7 +201,7 @@ namespace Brivetec.FRE.Common.Tests
                 for (int i = 1000; i < 1500; i++)
                     image[i] = (byte)(i % 7 == 0 ? 0xFF : i);
                 CFREVersacom versacom = new CFREVersacom(device.Port);
-                Assert.True(versacom.LoadParams(null, FileJobTests.TempFile(".bin", image), FileJobTests.DelayFile("Adresse:200;Verzögerung:1;ID:1\r\n")));
+                Assert.True(versacom.LoadParams(null, OfflineTests.TempFile(".bin", image), OfflineTests.DelayFile("Adresse:200;Verzögerung:1;ID:1\r\n")));
                 BackgroundWorker worker = new BackgroundWorker { WorkerReportsProgress = true };
                 List<int> progress = new List<int>();
                 worker.ProgressChanged += (s, e) => progress.Add(e.ProgressPercentage);
@@ -234,7 +234,7 @@ namespace Brivetec.FRE.Common.Tests
                 byte[] image = new byte[(int)size];
                 image[42] = bEEG ? (byte)1 : (byte)0;
                 WriteEEProm eep = new WriteEEProm();
-                Assert.True(eep.Load(FileJobTests.TempFile(".bin", image), null));
+                Assert.True(eep.Load(OfflineTests.TempFile(".bin", image), null));
                 WriteParams command = new WriteParams(PortOf(device.Port), Passwords(0), null, eep);
                 Assert.False(command.Execute(iStart, iLength));
                 Assert.Equal(error, command.LastError);
@@ -266,7 +266,7 @@ namespace Brivetec.FRE.Common.Tests
             {
                 PutProductionData(device.Memory);
                 CFREVersacom versacom = new CFREVersacom(device.Port);
-                string sFile = FileJobTests.TempFile(".bin", new byte[0]);
+                string sFile = OfflineTests.TempFile(".bin", new byte[0]);
                 int iMasterPW, iSerial, iCustomer, iManufacturer, iReserved, iAddress;
                 Assert.False(versacom.SaveParams(null, sFile, 0));
 
@@ -286,7 +286,7 @@ namespace Brivetec.FRE.Common.Tests
                 for (int i = 0; i < image.Length; i++)
                     image[i] = (byte)(i * 13);
                 CFREVersacom versacom = new CFREVersacom(device.Port);
-                Assert.True(versacom.LoadParams(null, FileJobTests.TempFile(".bin", image), null));
+                Assert.True(versacom.LoadParams(null, OfflineTests.TempFile(".bin", image), null));
                 string sErr;
                 // 1000 bytes: 31 chunks of 32 and a chunk of 8
                 Assert.True(versacom.WriteParams(null, 0, 1000, 0x123456, 0x01020304, 7, 8, 9, 0x0A0B0C, out sErr));
